@@ -46,6 +46,7 @@ namespace HWMonitorService
             this.Installers.AddRange(new System.Configuration.Install.Installer[] {
             this.serviceProcessInstaller1,
             this.HWMonitorService});
+            this.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.ProjectInstaller_AfterInstall);
         }
 
         public ProjectInstaller()
@@ -55,7 +56,7 @@ namespace HWMonitorService
 
         public void ProjectInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
-            using (var rkey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + this.HWMonitorService.ServiceName))
+            using (var rkey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + this.HWMonitorService.ServiceName, true))
             {
                 // Start value 2 means automatic start, matching StartType above. DelayedAutostart
                 // is written only on Windows major version 6 and later, where it holds the start
