@@ -92,12 +92,9 @@ static void put(const char *name, int value, int add)
 
 int IsMsiDriverOpen(void)
 {
-    const char *path = getenv("BOARD_FILE");
-    FILE *file = path ? fopen(path, "r") : NULL;
+    char lines[MAX_LINES][LINE_SIZE];
 
-    if (file)
-        fclose(file);
-    return file != NULL;
+    return read_board(lines) >= 0;
 }
 
 #define GETTER(name) short name(void) { return (short)get(#name); }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
-using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
