@@ -126,7 +126,7 @@ namespace Tests
             File.WriteAllText(this.board, "WDT_GetTimerStatus=0\nWDT_GetResetFlag=1\nHWM_GetCPUTemperature=50\nHWM_GetSYSTemperature=40\nHWM_GetCPUFAN1Speed=2500\nHWM_GetP12VVoltage=12000\n");
             Set("", "WDTInitialMode", 1);
             Set("", "WDTInitialTimer", 5);
-            Set("", "WDTAutoResetInterval", 500);
+            Set("", "WDTAutoResetInterval", 1000);
             var service = new HWMonitorService.HWMonitorService();
             service.Start(null);
             this.WaitForLog("auto-reset service start");
@@ -136,6 +136,7 @@ namespace Tests
             Assert.Single(this.Logged("System was reseted by watchdog timer"));
             Assert.Equal("0", this.Board("WDT_GetResetFlag"));
             Assert.Single(this.Logged("Watchdog Timer started. Initial Timer: 5 minutes."));
+            Assert.Single(this.Logged("auto-reset service start. Reset period: 1 seconds."));
             Assert.Equal("1", this.Board("WDT_GetTimerStatus"));
             Assert.Equal("1", this.Board("WDT_Mode"));
             Assert.Equal("5", this.Board("WDT_Time"));
@@ -161,15 +162,18 @@ namespace Tests
         }
 
         [Fact]
-        public void NoWatchdogAndAMissingSettingLeaveNothingToDo()
+        public void NoWatchdogAndAMissingSettingStopForErrorSettings()
         {
             // Loading ends at the first missing value, before the alarmed items count; a board
             // without a watchdog skips the watchdog settings.
             File.WriteAllText(this.board, "WDT_GetTimerStatus=-1\n");
             Registry.LocalMachine.CreateSubKey(SettingsKey + @"\15").DeleteValue("Alarm");
             new HWMonitorService.HWMonitorService().Start(null);
-            this.WaitForLog("stoped because no data needs to be monitored.");
+            this.WaitForLog("stoped due to error settings.");
 
+            Assert.Contains("EntryType: " + (int)System.Diagnostics.EventLogEntryType.Error, this.Entries().Last());
+            Assert.Single(this.Logged("InitMonitorData"));
+            Assert.Empty(this.Logged("no data needs to be monitored"));
             Assert.Null(this.Board("WDT_Reloads"));
             Assert.Empty(this.Logged("Watchdog"));
         }

@@ -24,6 +24,7 @@ namespace HWMonitorService
         private string[] val_name;
         private string[] val_unit;
         private bool needMonitor = false;
+        private bool errorSettings = false;
         private System.Timers.Timer serviceTimer;
         private System.Timers.Timer WatchdogTimer;
         private System.Timers.Timer DelayTimer;
@@ -150,6 +151,7 @@ namespace HWMonitorService
                 WDTAutoResetInterval = Convert.ToInt32(softlm.GetValue("WDTAutoResetInterval", 10000));
                 WDTInitialTimer = Convert.ToInt16(softlm.GetValue("WDTInitialTimer", 60));
                 WDTInitialMode = ((int)softlm.GetValue("WDTInitialMode", 0) == 1) ? true : false;
+                softlm.Close();
             }
             catch(Exception ex)
             {
@@ -159,7 +161,8 @@ namespace HWMonitorService
 
         /// <summary>
         /// Every subkey 0 to 15 must hold Min, Max, Name and Unit. The first missing value throws,
-        /// the empty catch swallows it, and later items, Interval and needMonitor are left unset.
+        /// the catch logs it and sets errorSettings, and later items, Interval and needMonitor are
+        /// left unset.
         /// CreateSubKey makes absent keys, so a missing key reads as empty values.
         /// </summary>
         private void InitMonitorData() //read service config from registry
@@ -234,8 +237,10 @@ namespace HWMonitorService
                     }
                 }
             }
-            catch
+            catch(Exception ex)
             {
+                errorSettings = true;
+                LogData(ex.ToString(), EventLogEntryType.Warning);
             }
         }
 
@@ -367,7 +372,7 @@ namespace HWMonitorService
                     WatchdogTimer.Interval = WDTAutoResetInterval;
                     WatchdogTimer.Start();
                     WatchdogTimer_Elapsed(null, null);
-                    LogData("Watchdog Timer service: Watchdog Timer auto-reset service start. Reset period: " + WDTAutoResetInterval / 1000 + (WDTInitialMode ? " minutes." : " seconds."), EventLogEntryType.Information);
+                    LogData("Watchdog Timer service: Watchdog Timer auto-reset service start. Reset period: " + WDTAutoResetInterval / 1000 + " seconds.", EventLogEntryType.Information);
                 }
             }
             else
@@ -376,7 +381,7 @@ namespace HWMonitorService
                 // than going through the service control manager.
                 this.Stop();
 
-                if (needMonitor)
+                if (errorSettings)
                     LogData(ServiceName + " stoped due to error settings.", EventLogEntryType.Error);
                 else
                     LogData(ServiceName + " stoped because no data needs to be monitored.", EventLogEntryType.Information);
@@ -510,34 +515,34 @@ namespace HWMonitorService
                     rvalue = HWM_GetSYSFAN3Speed();
                     break;
                 case 6: //CPU Core
-                    rvalue = HWM_GetVCOREVoltage() / (float)1000;
+                    rvalue = HWM_GetVCOREVoltage() / (double)1000;
                     break;
                 case 7: //VCC3
-                    rvalue = HWM_GetVCC3Voltage() / (float)1000;
+                    rvalue = HWM_GetVCC3Voltage() / (double)1000;
                     break;
                 case 8: //VCC5
-                    rvalue = HWM_GetVCC5Voltage() / (float)1000;
+                    rvalue = HWM_GetVCC5Voltage() / (double)1000;
                     break;
                 case 9: //P12V
-                    rvalue = HWM_GetP12VVoltage() / (float)1000;
+                    rvalue = HWM_GetP12VVoltage() / (double)1000;
                     break;
                 case 10: //DDR
-                    rvalue = HWM_GetVCC_DDRVoltage() / (float)1000;
+                    rvalue = HWM_GetVCC_DDRVoltage() / (double)1000;
                     break;
                 case 11: //VCC3.3V
-                    rvalue = HWM_GetVCC3VVoltage() / (float)1000;
+                    rvalue = HWM_GetVCC3VVoltage() / (double)1000;
                     break;
                 case 12: //VSB3.3V
-                    rvalue = HWM_GetVSB3VVoltage() / (float)1000;
+                    rvalue = HWM_GetVSB3VVoltage() / (double)1000;
                     break;
                 case 13: //VSB5.0V
-                    rvalue = HWM_GetVSB5VVoltage() / (float)1000;
+                    rvalue = HWM_GetVSB5VVoltage() / (double)1000;
                     break;
                 case 14: //VBAT
-                    rvalue = HWM_GetVBATVoltage() / (float)1000;
+                    rvalue = HWM_GetVBATVoltage() / (double)1000;
                     break;
                 case 15: //on board 12V DCIN
-                    rvalue = HWM_GetDCINVoltage() / (float)1000;
+                    rvalue = HWM_GetDCINVoltage() / (double)1000;
                     break;
             }
 
