@@ -12,13 +12,33 @@ namespace Tests
     /// </summary>
     public class HDDInfoTests
     {
-        private static Form Show(string wmiData)
+        private bool messageShown;
+
+        /// <summary>
+        /// A message box that the load shows is closed, as a user would, and noted.
+        /// </summary>
+        private Form Show(string wmiData)
         {
             Environment.SetEnvironmentVariable("WMI_DATA", wmiData);
             Form form = new Form();
             form.Controls.Add(new uc_HDDInfo());
-            form.Show();
-            Application.DoEvents();
+            using (Timer closer = new Timer())
+            {
+                closer.Interval = 100;
+                closer.Tick += (sender, e) =>
+                {
+                    Form message = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Modal);
+                    if (message != null)
+                    {
+                        this.messageShown = true;
+                        message.Close();
+                    }
+                };
+                closer.Start();
+                form.Show();
+                Application.DoEvents();
+            }
+
             return form;
         }
 
@@ -37,6 +57,7 @@ namespace Tests
                 var list = (ComboBox)form.Controls[0].Controls["cb_HDDList"];
                 var grid = (DataGridView)form.Controls[0].Controls["dataGridView1"];
 
+                Assert.False(this.messageShown);
                 Assert.Equal(new[] { "Sample HDD 1TB (WD-0001) - IDE - OK", "Sample SSD 256GB (None) - SCSI - Not Support" }, list.Items.Cast<string>());
                 Assert.Equal(new[] { "Raw Read Error Rate|200|200|51|0|OK", "Power-On Hours|99|99|0|1234|OK", "Temperature|108|90|0|40|OK" }, Rows(grid));
 
@@ -47,10 +68,11 @@ namespace Tests
         }
 
         [Fact]
-        public void NoWmiDataLeavesAnEmptyList()
+        public void NoWmiDataLeavesAnEmptyListAndSaysSo()
         {
             using (Form form = Show(Path.Combine(Sandbox.Root, "missing.txt")))
             {
+                Assert.True(this.messageShown);
                 Assert.Empty(((ComboBox)form.Controls[0].Controls["cb_HDDList"]).Items);
                 Assert.Empty(Rows((DataGridView)form.Controls[0].Controls["dataGridView1"]));
             }

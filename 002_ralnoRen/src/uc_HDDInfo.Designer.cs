@@ -263,8 +263,9 @@ namespace ralnoRen
 
                 cb_HDDList.SelectedIndex = 0;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 
