@@ -28,7 +28,7 @@ namespace Tests
             // both with and without a trailing backslash: both are dropped.
             Registry.LocalMachine.DeleteSubKeyTree(SettingsKey + @"\", false);
             Registry.LocalMachine.DeleteSubKeyTree(SettingsKey, false);
-            Sandbox.Copy(Path.Combine(Sandbox.Repo, "001_HWMonitorService", "settings"), Sandbox.Registry);
+            Sandbox.Copy(Path.Combine(Sandbox.Repo, "HWMonitorService", "settings"), Sandbox.Registry);
         }
 
         private class PoweredService : HWMonitorService.HWMonitorService
